@@ -54,8 +54,9 @@ public sealed class Installer
         // use.
         PurgeTransientState(state);
         report?.Invoke(new { type = "progress", phase = "metadata", completed = 1, total = 5 });
-        // The signed manifest is capped at 4 MiB.
-        byte[] raw = await options.Source.Read("manifest.json", 4 * 1024 * 1024, token);
+        using var source = new ReleaseSource(options.ManifestLocation);
+        // The signed manifest is capped at 32 MiB.
+        byte[] raw = await source.Manifest(token);
         var envelope = Format.Read<SignedRelease>(raw);
         var manifest = envelope.Verify(options.Trust);
         Format.Require(manifest.GameId == options.GameId, "Signed release belongs to another game");
@@ -77,7 +78,7 @@ public sealed class Installer
 
         var missing = needed.Where(id => !cached.Contains(id) && !local.ContainsKey(id)).ToList();
         // The limit is read once, so later changes do not affect this download.
-        long downloaded = await Download(options.Source, manifest, missing, cache, (DownloadLimit ?? (() => options.DownloadLimitKBps))(), token);
+        long downloaded = await Download(source, manifest, missing, cache, (DownloadLimit ?? (() => options.DownloadLimitKBps))(), token);
         report?.Invoke(new { type = "progress", phase = "assemble", completed = 0, total = manifest.Files.Count });
         string staging = Path.Combine(state, "staging", manifest.ReleaseId);
         Directory.CreateDirectory(staging);
@@ -130,7 +131,7 @@ public sealed class Installer
         Format.Require(new DriveInfo(Path.GetPathRoot(game)!).AvailableFreeSpace >= installBytes * 2 + (64L << 20), "Not enough disk space for transactional install");
         report?.Invoke(new { type = "ready", target = manifest.ReleaseId, changedFiles = changed.Count, removedFiles = removed.Count, installBytes });
         Commit(game, state, manifest, envelope, changed, removed, installed, options.Trust);
-        return new InstallResult { Manifest = manifest, DownloadedBytes = downloaded };
+        return new InstallResult(manifest.ReleaseId, changed.Count, removed.Count, downloaded, reused, true);
     }
 
     private static void PurgeTransientState(string state)
@@ -242,7 +243,7 @@ public sealed class Installer
                 // A single chunk larger than the 4 MiB batch cap still gets its own range. The
                 // checked cast throws OverflowException if a span cannot fit in an int.
                 int length = checked((int)(manifest.Chunks[ids[^1]].Offset + manifest.Chunks[ids[^1]].CompressedSize - chunk.Offset));
-                byte[] response = await source.ReadRange(manifest.Packs[chunk.Pack], chunk.Offset, length, token);
+                byte[] response = await source.Range(chunk.Pack, chunk.Offset, length, manifest.Packs[chunk.Pack].Size, token);
                 // A short or oversized response is rejected before any chunk is sliced out of it
                 // by offset.
                 if (response.Length != length) throw new IOException("Range response length mismatch");
@@ -363,7 +364,8 @@ public sealed class Installer
                 }
                 // The hook receives the zero-based index, while the report receives the count of
                 // finished entries.
-                FaultHook?.Invoke("installed", index++);
+                FaultHook?.Invoke("installed", index);
+                index++;
                 report?.Invoke(new { type = "progress", phase = "install", path = e.Path, completed = index, total = journal.Entries.Count });
             }
             journal.Committed = true;
