@@ -55,6 +55,7 @@ public sealed class Installer
         PurgeTransientState(state);
         report?.Invoke(new { type = "progress", phase = "metadata", completed = 1, total = 5 });
         using var source = new ReleaseSource(options.ManifestLocation);
+        source.Throttle = new TransferThrottle(DownloadLimit ?? (() => options.DownloadLimitKBps)).Account;
         // The signed manifest is capped at 32 MiB.
         byte[] raw = await source.Manifest(token);
         var envelope = Format.Read<SignedRelease>(raw);
@@ -77,7 +78,8 @@ public sealed class Installer
         report?.Invoke(new { type = "plan", target = manifest.ReleaseId, files = manifest.Files.Count, totalBytes = total, reusedBytes = reused });
 
         var missing = needed.Where(id => !cached.Contains(id) && !local.ContainsKey(id)).ToList();
-        // The limit is read once, so later changes do not affect this download.
+        // The limit is read once here to choose how many ranges run at once; the throttle reads it
+        // on each call, so a later change sets the rate of this download.
         long downloaded = await Download(source, manifest, missing, cache, (DownloadLimit ?? (() => options.DownloadLimitKBps))(), token);
         report?.Invoke(new { type = "progress", phase = "assemble", completed = 0, total = manifest.Files.Count });
         string staging = Path.Combine(state, "staging", manifest.ReleaseId);
