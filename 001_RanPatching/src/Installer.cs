@@ -49,6 +49,10 @@ public sealed class Installer
         using var gameLock = Node.AcquireCooperativeLock(game);
         using var stateLock = Node.AcquireCooperativeLock(state);
         Recover(game, state, options.Trust, options.GameId);
+        // check may take the record of the last full check, which only the version marker's hash
+        // and the executable's length confirm.
+        if (options.CheckInstalledRelease && InstalledReleaseCheck.TryUse(options, game, state))
+            return new InstallResult(options.ExpectedRelease!, 0, 0, 0, 0, true, UsedInstalledReceipt: true, InspectedBytes: new FileInfo(Paths.Under(game, "version.dat")).Length);
         // Chunks, staging and backups left by earlier runs are removed only when no journal
         // remains. Leftovers that fail to delete are still size- and hash-checked below before
         // use.
@@ -61,9 +65,32 @@ public sealed class Installer
         var envelope = Format.Read<SignedRelease>(raw);
         var manifest = envelope.Verify(options.Trust);
         Format.Require(manifest.GameId == options.GameId, "Signed release belongs to another game");
+        Format.Require(options.ManifestSha256 == null || Format.Hash(raw) == options.ManifestSha256, "Manifest differs from the pinned hash");
+        Format.Require((options.ExpectedRelease == null || manifest.ReleaseId == options.ExpectedRelease) && (options.ExpectedExecutable == null || manifest.Executable == options.ExpectedExecutable), "Signed release differs from the pinned release or executable");
         token.ThrowIfCancellationRequested();
 
         Paths.NoLinks(game);
+        // With TrustInstalled, a file that the last checked release lists with the same path and
+        // hash counts as intact when its length matches, without hashing it.
+        var trusted = options.TrustInstalled ? InstalledReleaseCheck.TryBaseline(options.Trust, options.GameId, game, state)?.Files.Select(f => (f.Path, f.Sha256)).ToHashSet() : null;
+        long inspected = 0;
+        bool Intact(ReleaseFile file)
+        {
+            string path = Paths.Under(game, file.Path);
+            if (!File.Exists(path) || new FileInfo(path).Length != file.Size) return false;
+            if (trusted?.Contains((file.Path, file.Sha256)) == true) return true;
+            inspected += file.Size;
+            return Format.HashFile(path) == file.Sha256;
+        }
+        if (options.VerifyOnly)
+        {
+            // Nothing is downloaded, staged or committed; a damaged game loses the record so a later
+            // check cannot take the fast path over it.
+            int damaged = manifest.Files.Count(file => !Intact(file));
+            if (damaged == 0) InstalledReleaseCheck.Save(game, state, raw, envelope, manifest);
+            else InstalledReleaseCheck.Invalidate(state);
+            return new InstallResult(manifest.ReleaseId, damaged, 0, 0, 0, damaged == 0, TrustedInstalled: trusted != null, InspectedBytes: inspected);
+        }
         var installed = ReadInstalled(state, options.Trust, options.GameId);
         var needed = new HashSet<string>(manifest.Files.SelectMany(f => f.Chunks), StringComparer.Ordinal);
         var targetNames = new HashSet<string>(manifest.Files.Select(f => f.Path), StringComparer.Ordinal);
@@ -122,7 +149,7 @@ public sealed class Installer
         }
 
         // Files already identical on disk are left out of the commit and never moved.
-        var changed = manifest.Files.Where(x => !Matches(Paths.Under(game, x.Path), x.Size, x.Sha256)).ToList();
+        var changed = manifest.Files.Where(x => !Intact(x)).ToList();
         var removedNames = installed?.Files.Where(x => !targetNames.Contains(x.Path)) ?? Enumerable.Empty<ReleaseFile>();
         // An old file is removed only if it is absent from the target, is not a player file, and
         // still matches the old receipt. Edited files stay.
@@ -133,7 +160,8 @@ public sealed class Installer
         Format.Require(new DriveInfo(Path.GetPathRoot(game)!).AvailableFreeSpace >= installBytes * 2 + (64L << 20), "Not enough disk space for transactional install");
         report?.Invoke(new { type = "ready", target = manifest.ReleaseId, changedFiles = changed.Count, removedFiles = removed.Count, installBytes });
         Commit(game, state, manifest, envelope, changed, removed, installed, options.Trust);
-        return new InstallResult(manifest.ReleaseId, changed.Count, removed.Count, downloaded, reused, true);
+        InstalledReleaseCheck.Save(game, state, raw, envelope, manifest);
+        return new InstallResult(manifest.ReleaseId, changed.Count, removed.Count, downloaded, reused, true, TrustedInstalled: trusted != null, InspectedBytes: inspected);
     }
 
     private static void PurgeTransientState(string state)
