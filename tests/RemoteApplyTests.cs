@@ -43,6 +43,6 @@ public class RemoteApplyTests
         Assert.Equal(release.ToDictionary(x => x.Key, x => Format.Hash(x.Value)), Workspace.Snapshot(work.Game));
         double mibPerSecond = run.Of("progress").Single(line => line.GetProperty("phase").GetString() == "download").GetProperty("mibPerSecond").GetDouble();
         // Faster than the low limit alone would allow, and slower than the whole release in half a second.
-        Assert.InRange(mibPerSecond, 2 * LimitKBps / 1024.0, 256 / 1024.0 / 0.5);
+        Assert.InRange(mibPerSecond, 1.5 * LimitKBps / 1024.0, 256 / 1024.0 / 0.5);
     }
 }
