@@ -22,10 +22,9 @@ public class RemoteApplyTests
         // Static files answer Range requests with 206 and Content-Range.
         app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(work.Releases), ServeUnknownFileTypes = true });
         await app.StartAsync();
-        string[] apply = ["apply", "--root", work.Game, "--state", work.State, "--game", Workspace.GameId, "--trust", work.Trust,
-            "--manifest", app.Urls.Single() + "/" + manifest, "--limit-kbps", LimitKBps.ToString()];
+        string[] apply = work.Arguments("apply", "--manifest", app.Urls.Single() + "/" + manifest, "--limit-kbps", LimitKBps.ToString());
 
-        var run = Run.Start(apply, line => line.TryGetProperty("type", out var type) && type.GetString() == "plan" ? "cancel" : null);
+        var run = Run.Start(apply, line => Run.Is(line, "plan") ? "cancel" : null);
         Assert.Equal(3, run.Code);
         Assert.Equal("cancelled", run.Status);
         // At the low limit the single range takes seconds, so the cancel lands inside it.
@@ -35,7 +34,7 @@ public class RemoteApplyTests
         // The limit is lifted a second after the plan; until then the low limit holds the download back.
         run = Run.Start(apply, line =>
         {
-            if (!line.TryGetProperty("type", out var type) || type.GetString() != "plan") return null;
+            if (!Run.Is(line, "plan")) return null;
             Thread.Sleep(1000);
             return "limit 0";
         });

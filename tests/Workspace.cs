@@ -34,9 +34,11 @@ sealed class Workspace : IDisposable
         return files;
     }
 
-    /// <summary>Runs a helper command on this workspace's game, state and trust store.</summary>
-    public Run Helper(string command, params string[] options) =>
-        Run.Start([command, "--root", Game, "--state", State, "--game", GameId, "--trust", Trust, .. options]);
+    /// <summary>A helper command line on this workspace's game, state and trust store.</summary>
+    public string[] Arguments(string command, params string[] options) =>
+        [command, "--root", Game, "--state", State, "--game", GameId, "--trust", Trust, .. options];
+
+    public Run Helper(string command, params string[] options) => Run.Start(Arguments(command, options));
 
     /// <summary>Path to hash of every file under the folder, leaving out the run's lock file.</summary>
     public static Dictionary<string, string> Snapshot(string folder) => !Directory.Exists(folder) ? [] :
@@ -57,7 +59,8 @@ sealed class Run
     public readonly List<JsonElement> Lines = [];
     public JsonElement Result => Lines[^1];
     public string Status => Result.GetProperty("status").GetString()!;
-    public IEnumerable<JsonElement> Of(string type) => Lines.Where(line => line.TryGetProperty("type", out var value) && value.GetString() == type);
+    public IEnumerable<JsonElement> Of(string type) => Lines.Where(line => Is(line, type));
+    public static bool Is(JsonElement line, string type) => line.TryGetProperty("type", out var value) && value.GetString() == type;
 
     /// <summary>Starts the helper; onLine may answer a line with one written to its standard input.</summary>
     public static Run Start(string[] args, Func<JsonElement, string?>? onLine = null)

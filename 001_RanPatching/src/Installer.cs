@@ -59,7 +59,8 @@ public sealed class Installer
         PurgeTransientState(state);
         report?.Invoke(new { type = "progress", phase = "metadata", completed = 1, total = 5 });
         using var source = new ReleaseSource(options.ManifestLocation);
-        source.Throttle = new TransferThrottle(DownloadLimit ?? (() => options.DownloadLimitKBps)).Account;
+        var limit = DownloadLimit ?? (() => options.DownloadLimitKBps);
+        source.Throttle = new TransferThrottle(limit).Account;
         // The signed manifest is capped at 32 MiB.
         byte[] raw = await source.Manifest(token);
         var envelope = Format.Read<SignedRelease>(raw);
@@ -107,7 +108,7 @@ public sealed class Installer
         var missing = needed.Where(id => !cached.Contains(id) && !local.ContainsKey(id)).ToList();
         // The limit is read once here to choose how many ranges run at once; the throttle reads it
         // on each call, so a later change sets the rate of this download.
-        long downloaded = await Download(source, manifest, missing, cache, (DownloadLimit ?? (() => options.DownloadLimitKBps))(), token);
+        long downloaded = await Download(source, manifest, missing, cache, limit(), token);
         report?.Invoke(new { type = "progress", phase = "assemble", completed = 0, total = manifest.Files.Count });
         string staging = Path.Combine(state, "staging", manifest.ReleaseId);
         Directory.CreateDirectory(staging);

@@ -54,8 +54,9 @@ public static class ReleasePublisher
         // A release of empty files only has no chunks, and so no pack.
         if (pack.Length > 0)
         {
-            string sha = Format.Hash(pack.ToArray()), name = "packs/" + sha + ".bin";
-            File.WriteAllBytes(Path.Combine(releases, "packs", sha + ".bin"), pack.ToArray());
+            byte[] packed = pack.ToArray();
+            string sha = Format.Hash(packed), name = "packs/" + sha + ".bin";
+            File.WriteAllBytes(Path.Combine(releases, "packs", sha + ".bin"), packed);
             manifest.Packs.Add(name, new ReleasePack { Sha256 = sha, Size = pack.Length });
             foreach (var chunk in chunks) chunk.Pack = name;
         }
