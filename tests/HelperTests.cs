@@ -85,6 +85,7 @@ public class HelperTests
         Assert.NotEqual(before, Workspace.Snapshot(work.Game));
         var run = work.Helper("recover");
         Assert.Equal(0, run.Code);
+        Assert.False(run.Result.GetProperty("uninstalled").GetBoolean());
         Assert.Single(run.Of("recovered"));
         Assert.Equal(before, Workspace.Snapshot(work.Game));
         Assert.False(Installer.HasPendingTransaction(work.State));
@@ -103,6 +104,7 @@ public class HelperTests
         File.WriteAllText(Path.Combine(work.Game, "screenshots/shot.png"), "player's own");
         var run = work.Helper("uninstall");
         Assert.Equal(0, run.Code);
+        Assert.True(run.Result.GetProperty("uninstalled").GetBoolean());
         Assert.Equal(["screenshots/shot.png"], Workspace.Snapshot(work.Game).Keys);
         Assert.False(File.Exists(Path.Combine(work.State, "installed-release.json")));
 

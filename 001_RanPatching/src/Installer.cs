@@ -159,6 +159,9 @@ public sealed class Installer
         // Free space must be twice the bytes to install plus 64 MiB. Example: 500 MiB of changes
         // needs 1064 MiB free. version.dat is not counted.
         Format.Require(new DriveInfo(Path.GetPathRoot(game)!).AvailableFreeSpace >= installBytes * 2 + (64L << 20), "Not enough disk space for transactional install");
+        // The game that may be running from this folder is the installed release, or the target on a
+        // first install.
+        EnsureGameClosed(game, (installed ?? manifest).Executable);
         report?.Invoke(new { type = "ready", target = manifest.ReleaseId, changedFiles = changed.Count, removedFiles = removed.Count, installBytes });
         Commit(game, state, manifest, envelope, changed, removed, installed, options.Trust);
         InstalledReleaseCheck.Save(game, state, raw, envelope, manifest);

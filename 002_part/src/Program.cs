@@ -56,7 +56,7 @@ static class Program {
         using var exclusive=new FileStream(Path.Combine(state,"operation.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
         installer.Recover(Path.GetFullPath(root),Path.GetFullPath(state),trust,game);
         if (args[0]=="uninstall") installer.Uninstall(root,state,trust,game);
-        Emit(new{status="result",healthy=true,uninstalled=true});
+        Emit(new{status="result",healthy=true,uninstalled=args[0]=="uninstall"});
         return 0;
       }
       Format.Require(args[0]=="apply"||args[0]=="verify"||args[0]=="check","Unknown patch command");
