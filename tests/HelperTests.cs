@@ -70,6 +70,8 @@ public class HelperTests
             FaultHook = (stage, index) =>
             {
                 if (stage != "installed" || index != 1) return;
+                // A recover started beside this commit must not roll it back under it.
+                Assert.Equal(1, work.Helper("recover").Code);
                 CopyFolder(work.Game, Path.Combine(aside, "game"));
                 CopyFolder(work.State, Path.Combine(aside, "state"));
                 throw new IOException("Simulated crash");
