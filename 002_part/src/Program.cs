@@ -51,9 +51,9 @@ static class Program {
         Format.Require(!root.Equals(state,StringComparison.OrdinalIgnoreCase)&&!root.StartsWith(state+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)&&!state.StartsWith(root+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase),"Game and state paths must be separate");
         Format.Require(Path.GetPathRoot(root)==Path.GetPathRoot(state),"Recovery must use the game's volume");
         Directory.CreateDirectory(state);
-        // FileShare.None holds this lock until return. It is the lock that apply, verify and check
-        // hold on the state folder, so no other run on the same state can open it meanwhile.
-        using var exclusive=new FileStream(Path.Combine(state,".patch.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
+        // Held until return. It is the lock that apply, verify and check hold on the state folder,
+        // so no other run on the same state can take it meanwhile.
+        using var exclusive=Node.AcquireCooperativeLock(state);
         installer.Recover(Path.GetFullPath(root),Path.GetFullPath(state),trust,game);
         if (args[0]=="uninstall") installer.Uninstall(root,state,trust,game);
         Emit(new{status="result",healthy=true,uninstalled=args[0]=="uninstall"});
