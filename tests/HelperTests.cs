@@ -62,7 +62,9 @@ public class HelperTests
         using var work = new Workspace();
         Assert.Equal(0, work.Helper("apply", "--manifest", work.Publish("r1", Workspace.Release(Executable, "1", ("data/a.txt", "first"), ("data/old.txt", "old")))).Code);
         var before = Workspace.Snapshot(work.Game);
-        string r2 = work.Publish("r2", Workspace.Release(Executable, "2", ("data/a.txt", "second")));
+        // "data/OLD.txt" is "data/old.txt" renamed by case alone, which release paths ignore, so it is
+        // no removal that would give the journal the path twice.
+        string r2 = work.Publish("r2", Workspace.Release(Executable, "2", ("data/a.txt", "second"), ("data/OLD.txt", "renamed")));
         string aside = Path.Combine(work.Root, "aside");
         var installer = new Installer
         {

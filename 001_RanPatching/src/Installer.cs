@@ -94,7 +94,7 @@ public sealed class Installer
         }
         var installed = ReadInstalled(state, options.Trust, options.GameId);
         var needed = new HashSet<string>(manifest.Files.SelectMany(f => f.Chunks), StringComparer.Ordinal);
-        var targetNames = new HashSet<string>(manifest.Files.Select(f => f.Path), StringComparer.Ordinal);
+        var targetNames = new HashSet<string>(manifest.Files.Select(f => f.Path), StringComparer.OrdinalIgnoreCase);
         string cache = Paths.Under(state, "chunks");
         Directory.CreateDirectory(cache);
         var cached = needed.Where(id => Matches(Paths.Under(cache, id + ".bin"), manifest.Chunks[id].Size, id))
@@ -152,8 +152,9 @@ public sealed class Installer
         // Files already identical on disk are left out of the commit and never moved.
         var changed = manifest.Files.Where(x => !Intact(x)).ToList();
         var removedNames = installed?.Files.Where(x => !targetNames.Contains(x.Path)) ?? Enumerable.Empty<ReleaseFile>();
-        // An old file is removed only if it is absent from the target, is not a player file, and
-        // still matches the old receipt. Edited files stay.
+        // An old file is removed only if it is absent from the target, its path compared ignoring
+        // case as release paths are, is not a player file, and still matches the old receipt.
+        // Edited files stay.
         var removed = removedNames.Where(x => !Paths.IsPlayerFile(x.Path) && Matches(Paths.Under(game, x.Path), x.Size, x.Sha256)).ToList();
         long installBytes = changed.Concat(removed).Where(x => x.Path != "version.dat").Sum(x => x.Size);
         // Free space must be twice the bytes to install plus 64 MiB. Example: 500 MiB of changes
